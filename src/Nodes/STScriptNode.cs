@@ -137,16 +137,30 @@ namespace Plugin.Flow.Script.Nodes
             // The VAR block is removed before splitting so declarations are not executed as
             // statements.
             script = Regex.Replace(script, @"VAR\s+.*?END_VAR", "", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            return SplitStatements(script);
+        }
 
+        private static List<string> SplitStatements(string block)
+        {
+            // Splits on ';' only outside IF/FOR/WHILE ... END_* blocks, so a block stays one
+            // statement together with the ';'-separated statements of its body.
             var statements = new List<string>();
-            var lines = script.Split(';');
-
-            foreach (var line in lines)
+            int depth = 0, start = 0;
+            block += ";";
+            foreach (Match token in Regex.Matches(block, @";|\b(END_)?(IF|FOR|WHILE)\b", RegexOptions.IgnoreCase))
             {
-                var trimmed = line.Trim();
-                if (!string.IsNullOrEmpty(trimmed))
+                if (token.Value != ";")
                 {
-                    statements.Add(trimmed);
+                    depth = token.Groups[1].Success ? Math.Max(depth - 1, 0) : depth + 1;
+                }
+                else if (depth == 0)
+                {
+                    var trimmed = block.Substring(start, token.Index - start).Trim();
+                    if (!string.IsNullOrEmpty(trimmed))
+                    {
+                        statements.Add(trimmed);
+                    }
+                    start = token.Index + 1;
                 }
             }
 
@@ -189,8 +203,6 @@ namespace Plugin.Flow.Script.Nodes
 
         private void ExecuteIfStatement(string stmt)
         {
-            // Because the script is split on ';' before this runs, only an IF whose body lies in
-            // the same ';'-separated segment as END_IF can match here.
             var match = Regex.Match(stmt, @"IF\s+(.+?)\s+THEN\s+(.+?)\s+END_IF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!match.Success) return;
 
@@ -199,7 +211,7 @@ namespace Plugin.Flow.Script.Nodes
 
             if (EvaluateCondition(condition))
             {
-                var thenStatements = thenBlock.Split(';');
+                var thenStatements = SplitStatements(thenBlock);
                 foreach (var s in thenStatements)
                 {
                     ExecuteStatement(s.Trim());
@@ -222,7 +234,7 @@ namespace Plugin.Flow.Script.Nodes
             for (int i = start; i <= end; i++)
             {
                 SetVariable(varName, i);
-                var statements = doBlock.Split(';');
+                var statements = SplitStatements(doBlock);
                 foreach (var s in statements)
                 {
                     ExecuteStatement(s.Trim());
@@ -245,7 +257,7 @@ namespace Plugin.Flow.Script.Nodes
 
             while (EvaluateCondition(condition) && iterationCount < maxIterations)
             {
-                var statements = doBlock.Split(';');
+                var statements = SplitStatements(doBlock);
                 foreach (var s in statements)
                 {
                     ExecuteStatement(s.Trim());
@@ -270,24 +282,25 @@ namespace Plugin.Flow.Script.Nodes
                 if (expression.Equals("TRUE", StringComparison.OrdinalIgnoreCase)) return true;
                 if (expression.Equals("FALSE", StringComparison.OrdinalIgnoreCase)) return false;
 
+                // OR is split before AND, and both before NOT, so "NOT a OR b AND c" is evaluated
+                // as (NOT a) OR (b AND c); each part may be a comparison.
+                var orMatches = Regex.Split(expression, @"\s+OR\s+", RegexOptions.IgnoreCase);
+                if (orMatches.Length > 1)
+                {
+                    return orMatches.Any((p) => EvaluateCondition(p.Trim()));
+                }
+
+                var andMatches = Regex.Split(expression, @"\s+AND\s+", RegexOptions.IgnoreCase);
+                if (andMatches.Length > 1)
+                {
+                    return andMatches.All((p) => EvaluateCondition(p.Trim()));
+                }
+
                 if (expression.StartsWith("NOT ", StringComparison.OrdinalIgnoreCase))
                 {
                     string operand = expression.Substring(4).Trim();
                     object val = EvaluateExpression(operand);
                     return !Convert.ToBoolean(val);
-                }
-
-                // AND is split before OR, so "a OR b AND c" is evaluated as (a OR b) AND c.
-                var andMatches = Regex.Split(expression, @"\s+AND\s+", RegexOptions.IgnoreCase);
-                if (andMatches.Length > 1)
-                {
-                    return andMatches.All((p) => Convert.ToBoolean(EvaluateExpression(p.Trim())));
-                }
-
-                var orMatches = Regex.Split(expression, @"\s+OR\s+", RegexOptions.IgnoreCase);
-                if (orMatches.Length > 1)
-                {
-                    return orMatches.Any((p) => Convert.ToBoolean(EvaluateExpression(p.Trim())));
                 }
 
                 try
@@ -314,9 +327,13 @@ namespace Plugin.Flow.Script.Nodes
         private bool EvaluateCondition(string condition)
         {
             condition = ReplaceVariables(condition);
+            if (Regex.IsMatch(condition, @"\s+(AND|OR)\s+", RegexOptions.IgnoreCase))
+            {
+                return Convert.ToBoolean(EvaluateExpression(condition));
+            }
 
-            // Splits at the first comparison operator; both sides are evaluated separately and
-            // compared using a type inferred from their results.
+            // Without AND/OR, splits at the first comparison operator; both sides are evaluated
+            // separately and compared using a type inferred from their results.
             var match = Regex.Match(condition, @"(.+?)\s*(=|<>|>=|<=|>|<)\s*(.+)");
             if (match.Success)
             {
