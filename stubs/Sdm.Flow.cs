@@ -6,6 +6,7 @@ using System.Globalization;
 using System.Threading;
 using System.Threading.Tasks;
 using SDM.Core.Abstractions;
+using SDM.Flow.Abstractions;
 using SDM.Flow.Models;
 using SDM.Variable.Models;
 
@@ -135,7 +136,7 @@ namespace SDM.Flow.Models
     }
 
     /// <summary>The flow's variables, kept by name for the run of a flow.</summary>
-    public class FlowContext : Abstractions.IFlowContext
+    public class FlowContext : IFlowContext
     {
         private readonly Dictionary<string, object?> _variables = new();
 
