@@ -136,7 +136,8 @@ namespace Plugin.Flow.Script.Tests
                 + "FOR i := 1 TO 4 DO sum := sum + i; IF i = 2 THEN two := sum; END_IF; END_FOR;\n"
                 + "IF sum > 5 AND sum < 20 THEN total := sum; inRange := TRUE; END_IF;\n"
                 + "IF sum > 5 AND sum > 20 THEN big := TRUE; END_IF;\n"
-                + "WHILE n < 3 DO n := n + 1; END_WHILE;";
+                + "WHILE n < 3 DO n := n + 1; END_WHILE;\n"
+                + "IF n > 0 THEN IF n > 1 THEN nested := 1; END_IF; after := 2; END_IF; force := TRUE;";
             var context = Context(("n", 0));
 
             Assert.True((await node.ExecuteAsync(context)).IsSuccess);
@@ -146,6 +147,9 @@ namespace Plugin.Flow.Script.Tests
             Assert.Equal(true, context.Variables["inRange"]);
             Assert.False(context.Variables.ContainsKey("big"));
             Assert.Equal(3, context.Variables["n"]);
+            Assert.Equal(1, context.Variables["nested"]);
+            Assert.Equal(2, context.Variables["after"]);
+            Assert.Equal(true, context.Variables["force"]);
         }
 
         [Theory]
@@ -154,11 +158,12 @@ namespace Plugin.Flow.Script.Tests
         [InlineData("f = FALSE", false)]
         [InlineData("TRUE OR FALSE AND FALSE", true)]
         [InlineData("NOT f OR i = 3", true)]
+        [InlineData("name = 'abc'", true)]
         public async Task STConditionsCompareByTypeAndPrecedence(string condition, bool expected)
         {
             var node = Resolve<STScriptNode>();
             node.ScriptText = $"IF {condition} THEN hit := TRUE; END_IF;";
-            var context = Context(("i", 3), ("d", 2.5), ("f", true));
+            var context = Context(("i", 3), ("d", 2.5), ("f", true), ("name", "abc"));
 
             await node.ExecuteAsync(context);
 

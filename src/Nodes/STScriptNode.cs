@@ -171,19 +171,19 @@ namespace Plugin.Flow.Script.Nodes
         {
             if (string.IsNullOrWhiteSpace(stmt)) return;
 
-            if (stmt.StartsWith("IF", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(stmt, @"^IF\b", RegexOptions.IgnoreCase))
             {
                 ExecuteIfStatement(stmt);
                 return;
             }
 
-            if (stmt.StartsWith("FOR", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(stmt, @"^FOR\b", RegexOptions.IgnoreCase))
             {
                 ExecuteForStatement(stmt);
                 return;
             }
 
-            if (stmt.StartsWith("WHILE", StringComparison.OrdinalIgnoreCase))
+            if (Regex.IsMatch(stmt, @"^WHILE\b", RegexOptions.IgnoreCase))
             {
                 ExecuteWhileStatement(stmt);
                 return;
@@ -203,7 +203,7 @@ namespace Plugin.Flow.Script.Nodes
 
         private void ExecuteIfStatement(string stmt)
         {
-            var match = Regex.Match(stmt, @"IF\s+(.+?)\s+THEN\s+(.+?)\s+END_IF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var match = Regex.Match(stmt, @"IF\s+(.+?)\s+THEN\s+(.+)\s+END_IF", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!match.Success) return;
 
             string condition = match.Groups[1].Value;
@@ -223,7 +223,7 @@ namespace Plugin.Flow.Script.Nodes
         {
             // Bounds must be unsigned integer literals; the loop variable is set before each pass
             // and the upper bound is inclusive, so 1 TO 3 runs three times.
-            var match = Regex.Match(stmt, @"FOR\s+(\w+)\s*:=\s*(\d+)\s+TO\s+(\d+)\s+DO\s+(.+?)\s+END_FOR", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var match = Regex.Match(stmt, @"FOR\s+(\w+)\s*:=\s*(\d+)\s+TO\s+(\d+)\s+DO\s+(.+)\s+END_FOR", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!match.Success) return;
 
             string varName = match.Groups[1].Value;
@@ -244,7 +244,7 @@ namespace Plugin.Flow.Script.Nodes
 
         private void ExecuteWhileStatement(string stmt)
         {
-            var match = Regex.Match(stmt, @"WHILE\s+(.+?)\s+DO\s+(.+?)\s+END_WHILE", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+            var match = Regex.Match(stmt, @"WHILE\s+(.+?)\s+DO\s+(.+)\s+END_WHILE", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             if (!match.Success) return;
 
             string condition = match.Groups[1].Value;
@@ -361,15 +361,15 @@ namespace Plugin.Flow.Script.Nodes
         private string ReplaceVariables(string expression)
         {
             // Locals are substituted before flow variables, so a local shadows a flow variable of
-            // the same name.
+            // the same name; text values go in as quoted string literals.
             foreach (var kvp in _localVars)
             {
-                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", kvp.Value?.ToString() ?? "0");
+                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", _ => kvp.Value is string s ? $"'{s.Replace("'", "''")}'" : kvp.Value?.ToString() ?? "0");
             }
 
             foreach (var kvp in _context.Variables)
             {
-                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", kvp.Value?.ToString() ?? "0");
+                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", _ => kvp.Value is string s ? $"'{s.Replace("'", "''")}'" : kvp.Value?.ToString() ?? "0");
             }
 
             return expression;
