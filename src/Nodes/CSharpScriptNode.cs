@@ -40,7 +40,7 @@ namespace Plugin.Flow.Script.Nodes
             Name = "C#脚本";
         }
 
-        private Microsoft.CodeAnalysis.Scripting.Script<object>? _compiledScript;
+        private Script<object>? _compiledScript;
 
         public override async Task<FlowNodeResult> ExecuteAsync(IFlowContext context, CancellationToken ct = default)
         {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -11,6 +12,7 @@ using SDM.Flow.Abstractions.Metadata;
 using SDM.Flow.Abstractions.Values;
 using SDM.Flow.Models;
 using SDM.Plugin.SDK.Registration;
+using SDM.Variable.Models;
 
 namespace Plugin.Flow.Script.Nodes
 {
@@ -39,14 +41,14 @@ namespace Plugin.Flow.Script.Nodes
 
             try
             {
-                Logger?.Debug($"执行ST脚本");
+                Logger?.Debug("执行ST脚本");
 
                 // A new interpreter is created per run, so VAR-block locals never survive between
                 // executions.
                 var interpreter = new STInterpreter(context, Logger);
                 interpreter.Execute(ScriptText);
 
-                Logger?.Debug($"ST脚本执行完成");
+                Logger?.Debug("ST脚本执行完成");
                 return Task.FromResult(Success());
             }
             catch (Exception ex)
@@ -305,7 +307,7 @@ namespace Plugin.Flow.Script.Nodes
 
                 try
                 {
-                    var dataTable = new System.Data.DataTable();
+                    var dataTable = new DataTable();
                     return dataTable.Compute(expression, null);
                 }
                 catch (Exception computeEx)
@@ -347,15 +349,15 @@ namespace Plugin.Flow.Script.Nodes
             return Convert.ToBoolean(result);
         }
 
-        private static SDM.Variable.Models.VarType InferComparisonType(object? left, object? right)
+        private static VarType InferComparisonType(object? left, object? right)
         {
             // Precedence: any bool makes the comparison BOOL, then any string makes it STRING, two
             // ints make INT, int/long mixes make LONG, and everything else is DOUBLE.
-            if (left is bool || right is bool) return SDM.Variable.Models.VarType.BOOL;
-            if (left is string || right is string) return SDM.Variable.Models.VarType.STRING;
-            if (left is int && right is int) return SDM.Variable.Models.VarType.INT;
-            if ((left is int or long) && (right is int or long)) return SDM.Variable.Models.VarType.LONG;
-            return SDM.Variable.Models.VarType.DOUBLE;
+            if (left is bool || right is bool) return VarType.BOOL;
+            if (left is string || right is string) return VarType.STRING;
+            if (left is int && right is int) return VarType.INT;
+            if ((left is int or long) && (right is int or long)) return VarType.LONG;
+            return VarType.DOUBLE;
         }
 
         private string ReplaceVariables(string expression)
