@@ -56,10 +56,9 @@ namespace Plugin.Flow.Script.Nodes
                     expr = expr.Replace("[" + v.Key + "]", v.Value?.ToString() ?? "0");
                 }
 
-                var dataTable = new DataTable();
                 // DataTable.Compute evaluates the substituted text with its own expression syntax;
                 // any parse or type error is caught below and returned as a failure.
-                var result = dataTable.Compute(expr, null);
+                var result = new DataTable().Compute(expr, null);
 
                 if (!ResultVariable.IsEmpty)
                 {

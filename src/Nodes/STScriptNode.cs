@@ -45,8 +45,7 @@ namespace Plugin.Flow.Script.Nodes
 
                 // A new interpreter is created per run, so VAR-block locals never survive between
                 // executions.
-                var interpreter = new STInterpreter(context, Logger);
-                interpreter.Execute(ScriptText);
+                new STInterpreter(context, Logger).Execute(ScriptText);
 
                 Logger?.Debug("ST脚本执行完成");
                 return Task.FromResult(Success());
@@ -82,9 +81,8 @@ namespace Plugin.Flow.Script.Nodes
             // statements or end the VAR block.
             script = RemoveComments(script);
             ParseVarBlock(script);
-            var statements = ExtractStatements(script);
 
-            foreach (var stmt in statements)
+            foreach (var stmt in ExtractStatements(script))
             {
                 ExecuteStatement(stmt.Trim());
             }
@@ -213,8 +211,7 @@ namespace Plugin.Flow.Script.Nodes
 
             if (EvaluateCondition(condition))
             {
-                var thenStatements = SplitStatements(thenBlock);
-                foreach (var s in thenStatements)
+                foreach (var s in SplitStatements(thenBlock))
                 {
                     ExecuteStatement(s.Trim());
                 }
@@ -236,8 +233,7 @@ namespace Plugin.Flow.Script.Nodes
             for (int i = start; i <= end; i++)
             {
                 SetVariable(varName, i);
-                var statements = SplitStatements(doBlock);
-                foreach (var s in statements)
+                foreach (var s in SplitStatements(doBlock))
                 {
                     ExecuteStatement(s.Trim());
                 }
@@ -259,8 +255,7 @@ namespace Plugin.Flow.Script.Nodes
 
             while (EvaluateCondition(condition) && iterationCount < maxIterations)
             {
-                var statements = SplitStatements(doBlock);
-                foreach (var s in statements)
+                foreach (var s in SplitStatements(doBlock))
                 {
                     ExecuteStatement(s.Trim());
                 }
@@ -301,14 +296,12 @@ namespace Plugin.Flow.Script.Nodes
                 if (expression.StartsWith("NOT ", StringComparison.OrdinalIgnoreCase))
                 {
                     string operand = expression.Substring(4).Trim();
-                    object val = EvaluateExpression(operand);
-                    return !Convert.ToBoolean(val);
+                    return !Convert.ToBoolean(EvaluateExpression(operand));
                 }
 
                 try
                 {
-                    var dataTable = new DataTable();
-                    return dataTable.Compute(expression, null);
+                    return new DataTable().Compute(expression, null);
                 }
                 catch (Exception computeEx)
                 {
@@ -345,8 +338,7 @@ namespace Plugin.Flow.Script.Nodes
                 return ValueComparer.Compare(left, right, op, InferComparisonType(left, right)).IsMatched;
             }
 
-            object result = EvaluateExpression(condition);
-            return Convert.ToBoolean(result);
+            return Convert.ToBoolean(EvaluateExpression(condition));
         }
 
         private static VarType InferComparisonType(object? left, object? right)
