@@ -358,15 +358,20 @@ namespace Plugin.Flow.Script.Nodes
             // the same name; text values go in as quoted string literals.
             foreach (var kvp in _localVars)
             {
-                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", _ => kvp.Value is string s ? $"'{s.Replace("'", "''")}'" : kvp.Value?.ToString() ?? "0");
+                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", _ => ToLiteral(kvp.Value));
             }
 
             foreach (var kvp in _context.Variables)
             {
-                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", _ => kvp.Value is string s ? $"'{s.Replace("'", "''")}'" : kvp.Value?.ToString() ?? "0");
+                expression = Regex.Replace(expression, @"\b" + kvp.Key + @"\b", _ => ToLiteral(kvp.Value));
             }
 
             return expression;
+        }
+
+        private static string ToLiteral(object? value)
+        {
+            return value is string s ? $"'{s.Replace("'", "''")}'" : value?.ToString() ?? "0";
         }
 
         private object GetVariable(string name)
